@@ -464,7 +464,7 @@ namespace s32vSerialBoot
           }
           // Data is summed as little-endian 16-bit words, and an odd last byte is padded with a
           // zero high byte. A carry past 0xFFFF is folded back by subtracting 0xFFFF, which gives
-          // a ones'-complement sum. For example, 0xFFFF + 0x0002 becomes 0x0001.
+          // a ones'-complement sum. For example, 0xFFFF + 0x0002 becomes 0x0002.
           checksum += ((word[1] << 8) & 0xFF00) + (word[0] & 0xFF);
           if (checksum > 0xFFFF)
             checksum -= 0xFFFF;
