@@ -147,12 +147,10 @@ namespace TargetBoard
     // Memory is kept as one file per contiguous run, named by the address where the run began.
     static void store(uint address, byte[] data)
     {
-      if (!hasRun || address != runEnd)
-      {
+      bool append = hasRun && address == runEnd;
+      if (!append)
         runStart = address;
-        File.WriteAllBytes(Path.Combine(memdir, runStart.ToString("X8") + ".bin"), new byte[0]);
-      }
-      using (FileStream f = new FileStream(Path.Combine(memdir, runStart.ToString("X8") + ".bin"), FileMode.Append))
+      using (FileStream f = new FileStream(Path.Combine(memdir, runStart.ToString("X8") + ".bin"), append ? FileMode.Append : FileMode.Create))
         f.Write(data, 0, data.Length);
       runEnd = address + (uint)data.Length;
       hasRun = true;
