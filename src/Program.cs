@@ -276,7 +276,7 @@ namespace s32vSerialBoot
       {
         // Only FileNotFoundException is caught here. Other open errors, such as a missing
         // directory or a denied access, are thrown out of the tool.
-        ps_stream = File.Open(file, FileMode.Open);
+        ps_stream = File.Open(file, FileMode.Open, FileAccess.Read);
         ps_reader = new BinaryReader(ps_stream);
       }
       catch (FileNotFoundException)
@@ -285,7 +285,10 @@ namespace s32vSerialBoot
         return;
       }
       if (!openComPort(port, (int)ps_baud))
+      {
+        ps_reader.Close();
         return;
+      }
       // whatsUp keeps its last value across attempts, so a stale reply from an earlier probe can
       // still count as a match.
       byte whatsUp = 0;
@@ -367,9 +370,10 @@ namespace s32vSerialBoot
       try
       {
         // Clears the low three bits so the packet size is a multiple of 8, rounding down: 1024
-        // stays 1024 and 1030 becomes 1024. An input below 8 gives 0, and then every packet
-        // carries zero bytes.
+        // stays 1024 and 1030 becomes 1024. An input below 8 is refused.
         ps_packetsize = (int.Parse(packetsize) | 7) - 7;
+        if (ps_packetsize < 8)
+          throw new FormatException();
       }
       catch (Exception)
       {
@@ -401,7 +405,7 @@ namespace s32vSerialBoot
       BinaryReader ps_reader;
       try
       {
-        ps_stream = File.Open(ps_file, FileMode.Open);
+        ps_stream = File.Open(ps_file, FileMode.Open, FileAccess.Read);
         ps_reader = new BinaryReader(ps_stream);
       }
       catch (FileNotFoundException)
@@ -497,6 +501,7 @@ namespace s32vSerialBoot
         {
           Console.WriteLine("ERROR: unexpected output: " + result);
           ComPort.Close();
+          ps_reader.Close();
           return;
         }
       }
@@ -528,6 +533,12 @@ namespace s32vSerialBoot
       catch (Exception)
       {
         printf("ERROR: argument address in the wrong format\n");
+        return;
+      }
+      // The core names are compared case-sensitively, so "a53" is rejected.
+      if (core != "A53" && core != "M4")
+      {
+        printf("ERROR: Invalid core argument, valid strings are: A53 or M4");
         return;
       }
       string ps_port = port;
@@ -565,7 +576,6 @@ namespace s32vSerialBoot
       // calculate checksum
       checksum += ((int)ps_offset & 0xFFFF);
       checksum += ((int)ps_offset >> 16) & 0xFFFF;
-      // The core names are compared case-sensitively, so "a53" is rejected.
       if (core == "A53")
       {
         ComPort.Write(new byte[] { (byte)1 }, 0, 1);
@@ -576,12 +586,6 @@ namespace s32vSerialBoot
       {
         ComPort.Write(new byte[] { (byte)(0) }, 0, 1);
         ComPort.Write(new byte[] { (byte)(0) }, 0, 1);
-      }
-      else
-      {
-        ComPort.Close();
-        printf("ERROR: Invalid core argument, valid strings are: A53 or M4");
-        return;
       }
       while (checksum > 0xFFFF)
       {
