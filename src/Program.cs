@@ -221,8 +221,7 @@ namespace s32vSerialBoot
     static void uart_txrx(byte[] bytes)
     {
       int readback;
-      int bytes_length = bytes.Length;
-      for (int i = 0; i < bytes_length; ++i)
+      for (int i = 0; i < bytes.Length; ++i)
       {
         ComPort.Write(bytes, i, 1);
         DateTime time = new DateTime(DateTime.Now.Ticks + 20000);
@@ -233,7 +232,7 @@ namespace s32vSerialBoot
       // The echo buffer holds 64 bytes, which matches the 64-byte reads in connect. A longer array
       // would overflow it.
       byte[] readbackbuf = new byte[64];
-      for (int i = 0; i < bytes_length; ++i)
+      for (int i = 0; i < bytes.Length; ++i)
       {
         readback = (byte)ComPort.ReadByte();
         readbackbuf[i] = (byte)readback;
@@ -344,8 +343,6 @@ namespace s32vSerialBoot
     /// </summary>
     static void load(string port, string baudrate, string file, string address, string packetsize)
     {
-      string ps_port = port;
-      string ps_file = file;
       uint ps_offset;
       int ps_packetsize;
       uint ps_baud = 0;
@@ -380,7 +377,7 @@ namespace s32vSerialBoot
         printf("ERROR: argument packet size is in the wrong format\n");
         return;
       }
-      if (!openComPort(ps_port, (int)ps_baud))
+      if (!openComPort(port, (int)ps_baud))
         return;
       byte whatsUp = 0;
       int ps_attempts = 5;
@@ -405,7 +402,7 @@ namespace s32vSerialBoot
       BinaryReader ps_reader;
       try
       {
-        ps_stream = File.Open(ps_file, FileMode.Open, FileAccess.Read);
+        ps_stream = File.Open(file, FileMode.Open, FileAccess.Read);
         ps_reader = new BinaryReader(ps_stream);
       }
       catch (FileNotFoundException)
@@ -541,8 +538,7 @@ namespace s32vSerialBoot
         printf("ERROR: Invalid core argument, valid strings are: A53 or M4");
         return;
       }
-      string ps_port = port;
-      if (!openComPort(ps_port, (int)ps_baud))
+      if (!openComPort(port, (int)ps_baud))
         return;
       byte whatsUp = 0;
       int ps_attempts = 5;
@@ -578,14 +574,14 @@ namespace s32vSerialBoot
       checksum += ((int)ps_offset >> 16) & 0xFFFF;
       if (core == "A53")
       {
-        ComPort.Write(new byte[] { (byte)1 }, 0, 1);
-        ComPort.Write(new byte[] { (byte)(0) }, 0, 1);
+        ComPort.Write(new byte[] { 1 }, 0, 1);
+        ComPort.Write(new byte[] { 0 }, 0, 1);
         checksum += 1;
       }
       else if (core == "M4")
       {
-        ComPort.Write(new byte[] { (byte)(0) }, 0, 1);
-        ComPort.Write(new byte[] { (byte)(0) }, 0, 1);
+        ComPort.Write(new byte[] { 0 }, 0, 1);
+        ComPort.Write(new byte[] { 0 }, 0, 1);
       }
       while (checksum > 0xFFFF)
       {
@@ -617,8 +613,7 @@ namespace s32vSerialBoot
     /// </summary>
     static void ping(string port)
     {
-      string ps_port = port;
-      if (!openComPort(ps_port, (int)1000000))
+      if (!openComPort(port, 1000000))
         return;
       byte whatsUp = 0;
       int ps_attempts = 5;
