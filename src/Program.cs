@@ -323,9 +323,9 @@ namespace s32vSerialBoot
       {
         // The last chunk can be shorter than 64 bytes, and uart_txrx handles whatever length it
         // gets.
-        byte[] ps_response = ps_reader.ReadBytes(64);
-        uart_txrx(ps_response);
-        ps_bytesTransfered += ps_response.Length;
+        byte[] ps_data = ps_reader.ReadBytes(64);
+        uart_txrx(ps_data);
+        ps_bytesTransfered += ps_data.Length;
         chunk++;
         if ((chunk % 8) == 0)
           Console.WriteLine("Total bytes transferred: {0}", ps_bytesTransfered);   
@@ -419,7 +419,7 @@ namespace s32vSerialBoot
         // These int casts limit files to under 2 GiB.
         int ps_bytesLeft = (int)ps_reader.BaseStream.Length - (int)ps_reader.BaseStream.Position;
         int pktsize = ps_bytesLeft > ps_packetsize ? ps_packetsize : ps_bytesLeft;
-        byte[] ps_response = ps_reader.ReadBytes(pktsize);
+        byte[] ps_data = ps_reader.ReadBytes(pktsize);
         // Send write command
         ComPort.Write(new byte[] { 0x00 }, 0, 1);
       
@@ -450,17 +450,17 @@ namespace s32vSerialBoot
         // send data frame
         System.Threading.Thread.Sleep(10);
         byte[] word = new byte[2];
-        ComPort.Write(ps_response, 0, ps_response.Length);
-        for (int i = 0; i < ps_response.Length; i += 2)
+        ComPort.Write(ps_data, 0, ps_data.Length);
+        for (int i = 0; i < ps_data.Length; i += 2)
         {
-          if ((i + 1) < ps_response.Length)
+          if ((i + 1) < ps_data.Length)
           {
-            word[0] = ps_response[i + 0];
-            word[1] = ps_response[i + 1];
+            word[0] = ps_data[i + 0];
+            word[1] = ps_data[i + 1];
           }
           else
           {
-            word[0] = ps_response[i + 0];
+            word[0] = ps_data[i + 0];
             word[1] = 0;
           }
           // Data is summed as little-endian 16-bit words, and an odd last byte is padded with a
@@ -482,8 +482,8 @@ namespace s32vSerialBoot
         {
           Console.WriteLine("bytesTransfered {0}, pkt size {1}, checksum ok",ps_bytesTransfered,pktsize);
           // The target address only advances after the target acknowledges the packet with 0x00.
-          ps_offset += (uint)ps_response.Length;
-          ps_bytesTransfered += ps_response.Length;
+          ps_offset += (uint)ps_data.Length;
+          ps_bytesTransfered += ps_data.Length;
         }
         else if (result == 0xff)
         {
